@@ -65,7 +65,12 @@ namespace JalveVo
             {
                 input = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 buffer = new byte[input.Length];
-                input.Read(buffer, 0, (int)input.Length);
+                int letti = 0;
+                int count = 0;
+                while (letti < buffer.Length && (count = input.Read(buffer, letti, buffer.Length - letti)) > 0)
+                {
+                    letti += count;
+                }
             }
             catch
             {

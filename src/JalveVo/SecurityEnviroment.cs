@@ -15,7 +15,10 @@ namespace JalveVo
         // Costanti
         private const string HEADER_CRIPTO = "ALVIDOR";
         private const string CHAR_PASSWORD_RANDOM = "1234567890ABCDEFGHILMNOPQRSTUVZWYKJabcdefghilmnopqrstuvzwykj*=$%?!#@[]<>";
-        private const int HEADER_CRIPTO_VERSIONE = 1;
+        // Versione 1: chiave e IV dal solo hash della password; versione 2: dalla password e da un sale casuale in testa al contenuto
+        private const int HEADER_CRIPTO_VERSIONE = 2;
+        private const int LUNGHEZZA_SALE = 16;
+        private const int ITERAZIONI_CHIAVE = 100000;
 
         // Variabile
         private Encoding enc;
@@ -440,7 +443,7 @@ namespace JalveVo
             byte[] keyCriptata = new byte[countExtra];
             Buffer.BlockCopy(arTestoCriptato, arTestoCriptato.Length - countExtra, keyCriptata, 0, keyCriptata.Length);
 
-            cripto = AddHerderCripto(cripto);
+            cripto = AddHerderCripto(cripto, versione);
 
             using (RSACryptoServiceProvider csp = new RSACryptoServiceProvider())
             {
@@ -611,10 +614,16 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_LUNG_PASSWORD_INVALIDA"));
             }
 
-            byte[] iv = Merge(CalcolaHash(key, 32), key); // 32
-            byte[] IV = CalcolaHash(key, 16); // 16
+            byte[] sale = new byte[LUNGHEZZA_SALE];
+            using (RNGCryptoServiceProvider rnd = new RNGCryptoServiceProvider())
+            {
+                rnd.GetBytes(sale);
+            }
+            byte[] iv;
+            byte[] IV;
+            DerivaChiave(key, sale, out iv, out IV);
 
-            byte[] crypter = EncryptToBytes(arTesto, iv, IV);
+            byte[] crypter = EncryptToBytes(arTesto, iv, IV, sale);
 
             return crypter;
         }
@@ -636,10 +645,12 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_TESTO_INVALIDO"));
             }
 
-            byte[] iv = Merge(CalcolaHash(key, 32), key); // 32
-            byte[] IV = CalcolaHash(key, 16); // 16
+            if (key.Length < 8 || key.Length > 32)
+            {
+                throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_LUNG_PASSWORD_INVALIDA"));
+            }
 
-            byte[] chiaro = DecryptFromBytes(arTestoCriptato, iv, IV);
+            byte[] chiaro = DecryptFromBytes(arTestoCriptato, key);
 
             return chiaro;
         }
@@ -712,7 +723,7 @@ namespace JalveVo
                 for (int i = 0; i < lx; i++)
                 {
                     rnd.GetBytes(buffer);
-                    extract = (int)(BitConverter.ToUInt32(buffer, 0) % (uint)(mx - 1));
+                    extract = (int)(BitConverter.ToUInt32(buffer, 0) % (uint)mx);
                     pwd += CHAR_PASSWORD_RANDOM[extract];
                 }
             }
@@ -941,8 +952,9 @@ namespace JalveVo
         /// </summary>
         /// <param name="arTesto">Array di byte conenente il testo in chiaro</param>
         /// <param name="Key">Chiave di cripatzione in bytes</param>
+        /// <param name="sale">Sale da cui è ricavata la chiave, scritto in testa al contenuto criptato</param>
         /// <returns>Aray di byte criptato</returns>
-        private static byte[] EncryptToBytes(byte[] arTesto, byte[] Key, byte[] IV)
+        private static byte[] EncryptToBytes(byte[] arTesto, byte[] Key, byte[] IV, byte[] sale)
         {
             byte[] encrypted;
 
@@ -975,6 +987,7 @@ namespace JalveVo
                 // Create the streams used for encryption.
                 using (MemoryStream msEncrypt = new MemoryStream())
                 {
+                    msEncrypt.Write(sale, 0, sale.Length);
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
                         csEncrypt.Write(arTesto, 0, arTesto.Length);
@@ -995,11 +1008,11 @@ namespace JalveVo
         /// <summary>
         /// Aggiunge l'HEADER standard del testo criptato
         /// </summary>
-        private static byte[] AddHerderCripto(byte[] encrypted)
+        private static byte[] AddHerderCripto(byte[] encrypted, int versione = HEADER_CRIPTO_VERSIONE)
         {
             int lx = encrypted.Length;
 
-            byte[] verBytes = BitConverter.GetBytes(HEADER_CRIPTO_VERSIONE);
+            byte[] verBytes = BitConverter.GetBytes(versione);
             byte[] lxBytes = BitConverter.GetBytes(lx);
 
             byte[] header = Encoding.UTF8.GetBytes(HEADER_CRIPTO);
@@ -1057,9 +1070,9 @@ namespace JalveVo
         /// Metodo che effettivamente decripta un array di bytes criptati
         /// </summary>
         /// <param name="arTestoCriptato">Array di bytes contenenti il testo criptato</param>
-        /// <param name="Key">Chiave si decriptazioen in array di bytes</param>
+        /// <param name="key">Password di decriptazione in array di bytes</param>
         /// <returns>Array di bytes contenenti il testo aintro</returns>
-        private static byte[] DecryptFromBytes(byte[] arTestoCriptato, byte[] Key, byte[] IV)
+        private static byte[] DecryptFromBytes(byte[] arTestoCriptato, byte[] key)
         {
             // Declare the array used to hold
             // the decrypted text.
@@ -1071,10 +1084,8 @@ namespace JalveVo
             {
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_TESTO_INVALIDO"));
             }
-            if (Key == null || Key.Length <= 0)
+            if (key == null || key.Length <= 0)
                 throw new ArgumentNullException(Localizzazione.GetMessaggioError("ERR_KEY_INVALIDA"));
-            if (IV == null || IV.Length <= 0)
-                throw new ArgumentNullException(Localizzazione.GetMessaggioError("ERR_IV_INVALIDO"));
 
             if (!IsCriptato(arTestoCriptato))
             {
@@ -1093,6 +1104,22 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_SIZE_FILE"));
             }
 
+            byte[] Key;
+            byte[] IV;
+            int inizio = 0;
+            if (versione < 2)
+            {
+                Key = Merge(CalcolaHash(key, 32), key); // 32
+                IV = CalcolaHash(key, 16); // 16
+            }
+            else
+            {
+                byte[] sale = new byte[LUNGHEZZA_SALE];
+                Buffer.BlockCopy(arTestoCriptato, 0, sale, 0, sale.Length);
+                DerivaChiave(key, sale, out Key, out IV);
+                inizio = sale.Length;
+            }
+
             // Create an Rijndael object
             // with the specified key and IV.
 
@@ -1107,7 +1134,7 @@ namespace JalveVo
                 // Create the streams used for decryption.
                 try
                 {
-                    using (MemoryStream msDecrypt = new MemoryStream(arTestoCriptato))
+                    using (MemoryStream msDecrypt = new MemoryStream(arTestoCriptato, inizio, arTestoCriptato.Length - inizio))
                     {
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         {
@@ -1131,6 +1158,18 @@ namespace JalveVo
             }
 
             return (risultato);
+        }
+
+        /// <summary>
+        /// Ricava dalla password e dal sale la chiave (32 bytes) e l'IV (16 bytes)
+        /// </summary>
+        private static void DerivaChiave(byte[] key, byte[] sale, out byte[] chiave, out byte[] IV)
+        {
+            using (Rfc2898DeriveBytes derivazione = new Rfc2898DeriveBytes(key, sale, ITERAZIONI_CHIAVE, HashAlgorithmName.SHA256))
+            {
+                chiave = derivazione.GetBytes(32);
+                IV = derivazione.GetBytes(16);
+            }
         }
 
         private static byte[] Merge(byte[] hash, byte[] key)
@@ -1168,7 +1207,7 @@ namespace JalveVo
             byte[] keyCriptata = new byte[countExtra];
             Buffer.BlockCopy(arTestoCriptato, arTestoCriptato.Length - countExtra, keyCriptata, 0, keyCriptata.Length);
 
-            cripto = AddHerderCripto(cripto);
+            cripto = AddHerderCripto(cripto, versione);
 
 
             if (cer.PrivateKey == null)
@@ -1224,7 +1263,7 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_CERTIFICATO_NON_SUPPORTATO"));
             }
 
-            firma = Convert.ToBase64String(csp.SignData(arTesto, CryptoConfig.MapNameToOID("SHA1")));
+            firma = Convert.ToBase64String(csp.SignData(arTesto, CryptoConfig.MapNameToOID("SHA256")));
 
             return firma;
         }
@@ -1267,7 +1306,9 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_CERTIFICATO_NON_SUPPORTATO"));
             }
 
-            verificaFirma = csp.VerifyData(arTesto, CryptoConfig.MapNameToOID("SHA1"), firmaConvertita);
+            // Le firme fatte in SHA1 prima del passaggio a SHA256 restano verificabili
+            verificaFirma = csp.VerifyData(arTesto, CryptoConfig.MapNameToOID("SHA256"), firmaConvertita)
+                || csp.VerifyData(arTesto, CryptoConfig.MapNameToOID("SHA1"), firmaConvertita);
 
             return verificaFirma;
         }

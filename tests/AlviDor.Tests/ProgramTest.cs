@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using AlviDor;
 using Xunit;
@@ -63,6 +64,8 @@ namespace AlviDor.Tests
             AssertEsito("command executed correctly", "-c", testo, File("c.bin"), "-p", "password1");
             AssertEsito("command executed correctly", "-d", File("c.bin"), File("d.txt"), "-p", "password1");
             AssertStessoTesto("d.txt");
+            AssertEsito("command executed correctly", "-c", testo, File("c2.bin"), "-p", "password1");
+            Assert.NotEqual(System.IO.File.ReadAllBytes(File("c.bin")), System.IO.File.ReadAllBytes(File("c2.bin")));
             AssertEsito("incorrect password or corrupt text", "-d", File("c.bin"), File("e.txt"), "-p", "password2");
             AssertEsito("the password can not be null or empty", "-c", testo, File("f.bin"));
             AssertEsito("you must specify the filename", "-c", testo, "-p", "password1");
@@ -110,6 +113,8 @@ namespace AlviDor.Tests
             AssertEsito("command executed correctly", "-d", File("c.bin"), File("d.txt"), "-cert", "test.pfx", "-pc", "certpwd1");
             AssertStessoTesto("d.txt");
             AssertEsito("command executed correctly", "-f", testo, File("firma.txt"), "-cert", "test.pfx", "-pc", "certpwd1");
+            RSACryptoServiceProvider pubblica = (RSACryptoServiceProvider)new X509Certificate2("test.cer").PublicKey.Key;
+            Assert.True(pubblica.VerifyData(System.IO.File.ReadAllBytes(testo), "SHA256", Convert.FromBase64String(System.IO.File.ReadAllText(File("firma.txt")))));
             AssertEsito("valid signing", "-vf", testo, File("firma.txt"), "-cert", "test.cer");
             System.IO.File.AppendAllText(testo, ".");
             AssertEsito("signing invalid", "-vf", testo, File("firma.txt"), "-cert", "test.cer");
