@@ -15,7 +15,7 @@ namespace JalveVo
         private const string ERR_CONFIG = "Invalid configuration";
 
         public Hashtable msgDefault = new Hashtable();
-        public string mgsUse =
+        public string msgUse =
         "\r\n{0} [Command] source_file dest_file \r\n \r\nList Commands:  \r\n -c             crypt"
         + "\r\n -d             decrypts"
         + "\r\n -f             creates the signing of the document file"
@@ -83,7 +83,7 @@ namespace JalveVo
 
         public static string GetUse()
         {
-            string mgsUse = string.Empty;
+            string msgUse = string.Empty;
             string nomeProg = GetNomeEseguibile();
             try
             {
@@ -100,20 +100,20 @@ namespace JalveVo
                     v1 += startSection.Length;
                     if ((v2 - v1) > 0)
                     {
-                        mgsUse = text.Substring(v1, v2 - v1);
+                        msgUse = text.Substring(v1, v2 - v1);
                     }
                     else
                     {
-                        mgsUse = text.Substring(v1);
+                        msgUse = text.Substring(v1);
                     }
                 }
-                if (mgsUse == null || mgsUse.Length == 0) throw new ApplicationException(ERR_CONFIG);
+                if (msgUse == null || msgUse.Length == 0) throw new ApplicationException(ERR_CONFIG);
             }
             catch 
             {
-                mgsUse = new JalveVo.Localizzazione().mgsUse;
+                msgUse = new JalveVo.Localizzazione().msgUse;
             }
-            return string.Format(mgsUse.Replace(";", string.Empty), nomeProg);
+            return string.Format(msgUse.Replace(";", string.Empty), nomeProg);
         }
 
         private static string GetNomeEseguibile()

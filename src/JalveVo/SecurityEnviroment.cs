@@ -443,7 +443,7 @@ namespace JalveVo
             byte[] keyCriptata = new byte[countExtra];
             Buffer.BlockCopy(arTestoCriptato, arTestoCriptato.Length - countExtra, keyCriptata, 0, keyCriptata.Length);
 
-            cripto = AddHerderCripto(cripto, versione);
+            cripto = AddHeaderCripto(cripto, versione);
 
             using (RSACryptoServiceProvider csp = new RSACryptoServiceProvider())
             {
@@ -619,11 +619,11 @@ namespace JalveVo
             {
                 rnd.GetBytes(sale);
             }
-            byte[] iv;
+            byte[] chiave;
             byte[] IV;
-            DerivaChiave(key, sale, out iv, out IV);
+            DerivaChiave(key, sale, out chiave, out IV);
 
-            byte[] crypter = EncryptToBytes(arTesto, iv, IV, sale);
+            byte[] crypter = EncryptToBytes(arTesto, chiave, IV, sale);
 
             return crypter;
         }
@@ -998,7 +998,7 @@ namespace JalveVo
             }
 
             // Aggiungo l'header
-            encrypted = AddHerderCripto(encrypted);
+            encrypted = AddHeaderCripto(encrypted);
 
 
             // Return the encrypted bytes from the memory stream.
@@ -1008,7 +1008,7 @@ namespace JalveVo
         /// <summary>
         /// Aggiunge l'HEADER standard del testo criptato
         /// </summary>
-        private static byte[] AddHerderCripto(byte[] encrypted, int versione = HEADER_CRIPTO_VERSIONE)
+        private static byte[] AddHeaderCripto(byte[] encrypted, int versione = HEADER_CRIPTO_VERSIONE)
         {
             int lx = encrypted.Length;
 
@@ -1076,7 +1076,7 @@ namespace JalveVo
         {
             // Declare the array used to hold
             // the decrypted text.
-            byte[] decrytedArray = null;
+            byte[] decryptedArray = null;
             int decryptedByteCount = 0;
 
             // Check arguments.
@@ -1104,19 +1104,19 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_SIZE_FILE"));
             }
 
-            byte[] Key;
+            byte[] chiave;
             byte[] IV;
             int inizio = 0;
             if (versione < 2)
             {
-                Key = Merge(CalcolaHash(key, 32), key); // 32
+                chiave = Merge(CalcolaHash(key, 32), key); // 32
                 IV = CalcolaHash(key, 16); // 16
             }
             else
             {
                 byte[] sale = new byte[LUNGHEZZA_SALE];
                 Buffer.BlockCopy(arTestoCriptato, 0, sale, 0, sale.Length);
-                DerivaChiave(key, sale, out Key, out IV);
+                DerivaChiave(key, sale, out chiave, out IV);
                 inizio = sale.Length;
             }
 
@@ -1125,7 +1125,7 @@ namespace JalveVo
 
             using (Rijndael rijAlg = Rijndael.Create())
             {
-                rijAlg.Key = Key;
+                rijAlg.Key = chiave;
                 rijAlg.IV = IV;
 
                 // Create a decrytor to perform the stream transform.
@@ -1138,8 +1138,8 @@ namespace JalveVo
                     {
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         {
-                            decrytedArray = new byte[arTestoCriptato.Length];
-                            decryptedByteCount = csDecrypt.Read(decrytedArray, 0, decrytedArray.Length);
+                            decryptedArray = new byte[arTestoCriptato.Length];
+                            decryptedByteCount = csDecrypt.Read(decryptedArray, 0, decryptedArray.Length);
                         }
                     }
                 }
@@ -1154,7 +1154,7 @@ namespace JalveVo
             if (decryptedByteCount > 0)
             {
                 risultato = new byte[decryptedByteCount];
-                Buffer.BlockCopy(decrytedArray, 0, risultato, 0, decryptedByteCount);
+                Buffer.BlockCopy(decryptedArray, 0, risultato, 0, decryptedByteCount);
             }
 
             return (risultato);
@@ -1207,7 +1207,7 @@ namespace JalveVo
             byte[] keyCriptata = new byte[countExtra];
             Buffer.BlockCopy(arTestoCriptato, arTestoCriptato.Length - countExtra, keyCriptata, 0, keyCriptata.Length);
 
-            cripto = AddHerderCripto(cripto, versione);
+            cripto = AddHeaderCripto(cripto, versione);
 
 
             if (cer.PrivateKey == null)
