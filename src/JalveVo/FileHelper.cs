@@ -8,25 +8,25 @@ namespace JalveVo
         public static string GetContenutoString(string filename)
         {
             byte[] b = GetContenuto(filename);
-            return System.Text.Encoding.Unicode.GetString(b);    
+            return Encoding.Unicode.GetString(b);    
         }
 
         public static void SetContenutoString(string filename, string contenuto)
         {
-            byte[] buffer = System.Text.Encoding.Unicode.GetBytes(contenuto);
+            byte[] buffer = Encoding.Unicode.GetBytes(contenuto);
             SetContenuto(filename, buffer);
         }
 
         public static void SetContenutoStringUTF8(string filename, string contenuto)
         {
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(contenuto);
+            byte[] buffer = Encoding.UTF8.GetBytes(contenuto);
             SetContenuto(filename, buffer);
         }
 
         public static string GetContenutoStringUTF8(string filename)
         {
             byte[] b = GetContenuto(filename);
-            return System.Text.Encoding.UTF8.GetString(b);
+            return Encoding.UTF8.GetString(b);
         }
 
         public static void SetContenuto(string filename, byte[] buffer)

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using AlviDor;
 
 namespace JalveVo
@@ -111,7 +110,7 @@ namespace JalveVo
             }
             catch 
             {
-                msgUse = new JalveVo.Localizzazione().msgUse;
+                msgUse = new Localizzazione().msgUse;
             }
             return string.Format(msgUse.Replace(";", string.Empty), nomeProg);
         }
@@ -119,7 +118,7 @@ namespace JalveVo
         private static string GetNomeEseguibile()
         {
             string nomeProg = string.Empty;
-            string[] args = System.Environment.GetCommandLineArgs();
+            string[] args = Environment.GetCommandLineArgs();
             if (args != null && args.Length > 0)
             {
                 nomeProg = Path.GetFileName(args[0]);
@@ -138,7 +137,7 @@ namespace JalveVo
             }
             catch 
             {
-                JalveVo.Localizzazione loc = new JalveVo.Localizzazione();
+                Localizzazione loc = new Localizzazione();
                 if (loc.msgDefault.ContainsKey(key))
                 {
                     messaggio = loc.msgDefault[key].ToString();

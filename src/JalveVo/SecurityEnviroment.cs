@@ -472,9 +472,7 @@ namespace JalveVo
         {
             X509Certificate2 cer = LeggiCertificato(pathCert, pwdCert);
 
-            byte[] contenuto = DecriptaBytesCertificato(arTestoCriptato, cer);
-
-            return contenuto;
+            return DecriptaBytesCertificato(arTestoCriptato, cer);
         }
 
         public static byte[] DecriptaBytesCertificato(byte[] arTestoCriptato, string soggetto)
@@ -485,9 +483,7 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_CERTIFICATO_NOT_FOUND"));
             }
 
-            byte[] contenuto = DecriptaBytesCertificato(arTestoCriptato, cer);
-
-            return contenuto;
+            return DecriptaBytesCertificato(arTestoCriptato, cer);
         }
 
         /// <summary>
@@ -531,9 +527,7 @@ namespace JalveVo
         {
             X509Certificate2 cer = LeggiCertificato(pathCert, pwdCert);
 
-            byte[] contenuto = CriptaBytesCertificato(arTesto, cer);
-
-            return contenuto;
+            return CriptaBytesCertificato(arTesto, cer);
         }
 
         public static byte[] CriptaBytesCertificato(byte[] arTesto, string soggetto)
@@ -544,9 +538,7 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_CERTIFICATO_NOT_FOUND"));
             }
 
-            byte[] contenuto = CriptaBytesCertificato(arTesto, cer);
-
-            return contenuto;
+            return CriptaBytesCertificato(arTesto, cer);
         }
 
         public static void CreaKeysAsimmetriche(string cartella)
@@ -562,8 +554,8 @@ namespace JalveVo
             {
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_INVALID_DIR"));
             }
-            string filenamePrivate = System.IO.Path.Combine(cartella, "privateKey.txt");
-            string filenamePublic = System.IO.Path.Combine(cartella, "publicKey.txt");
+            string filenamePrivate = Path.Combine(cartella, "privateKey.txt");
+            string filenamePublic = Path.Combine(cartella, "publicKey.txt");
             if (File.Exists(filenamePrivate) || File.Exists(filenamePublic))
             {
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_KEY_EXISTS"));
@@ -576,18 +568,18 @@ namespace JalveVo
             }
 
             // Public key
-            keyPublic = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(keyPublic));
+            keyPublic = Convert.ToBase64String(Encoding.UTF8.GetBytes(keyPublic));
             FileHelper.SetContenuto(filenamePublic, Encoding.ASCII.GetBytes(keyPublic));
 
             // Private key
             if (pwdKeyPrivate == null || pwdKeyPrivate.Length == 0)
             {
-                keyPrivate = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(keyPrivate));
+                keyPrivate = Convert.ToBase64String(Encoding.UTF8.GetBytes(keyPrivate));
                 FileHelper.SetContenuto(filenamePrivate, Encoding.ASCII.GetBytes(keyPrivate));
             }
             else
             {
-                byte[] crypter = CriptaBytes(pwdKeyPrivate, System.Text.Encoding.UTF8.GetBytes(keyPrivate));
+                byte[] crypter = CriptaBytes(pwdKeyPrivate, Encoding.UTF8.GetBytes(keyPrivate));
                 FileHelper.SetContenuto(filenamePrivate, crypter);
             }
         }
@@ -623,9 +615,7 @@ namespace JalveVo
             byte[] IV;
             DerivaChiave(key, sale, out chiave, out IV);
 
-            byte[] crypter = EncryptToBytes(arTesto, chiave, IV, sale);
-
-            return crypter;
+            return EncryptToBytes(arTesto, chiave, IV, sale);
         }
 
         /// <summary>
@@ -650,9 +640,7 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_LUNG_PASSWORD_INVALIDA"));
             }
 
-            byte[] chiaro = DecryptFromBytes(arTestoCriptato, key);
-
-            return chiaro;
+            return DecryptFromBytes(arTestoCriptato, key);
         }
 
         /// <summary>
@@ -685,7 +673,6 @@ namespace JalveVo
         /// </summary>
         public static byte[] CalcolaHash(byte[] arTesto)
         {
-            SHA1CryptoServiceProvider sha1 = null;
             byte[] hash = null;
 
             if (arTesto == null || arTesto.Length <= 0)
@@ -693,7 +680,7 @@ namespace JalveVo
                 throw new ApplicationException(Localizzazione.GetMessaggioError("ERR_TESTO_INVALIDO"));
             }
 
-            using (sha1 = new SHA1CryptoServiceProvider())
+            using (SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider())
             {
                 hash = sha1.ComputeHash(arTesto);
             }
@@ -763,36 +750,28 @@ namespace JalveVo
         {
             X509Certificate2 cer = LeggiCertificato(pathCert, pwdCert);
 
-            string firma = GetFirma(arTesto, cer);
-
-            return firma;
+            return GetFirma(arTesto, cer);
         }
 
         public static string GetFirmaCertificato(byte[] arTesto, string soggetto)
         {
             X509Certificate2 cer = GetCertificatoDaStore(soggetto);
 
-            string firma = GetFirma(arTesto, cer);
-
-            return firma;
+            return GetFirma(arTesto, cer);
         }
 
         public static bool VerificaFirmaCertificato(byte[] arTesto, string firma, string pathCert, string pwdCert)
         {
             X509Certificate2 cer = LeggiCertificato(pathCert, pwdCert);
 
-            bool ret = VerificaFirma(arTesto, firma, cer);
-
-            return ret;
+            return VerificaFirma(arTesto, firma, cer);
         }
 
         public static bool VerificaFirmaCertificato(byte[] arTesto, string firma, string soggetto)
         {
             X509Certificate2 cer = GetCertificatoDaStore(soggetto);
 
-            bool ret = VerificaFirma(arTesto, firma, cer);
-
-            return ret;
+            return VerificaFirma(arTesto, firma, cer);
         }
 
         /// <summary>
